@@ -58,7 +58,7 @@ public sealed class AppController : IDisposable
         if (Sync.Shared.IsLoggedIn)
         {
             if (st.AutoSync) Later(1.0, () => Sync.Shared.SyncNow());
-            Later(4.0, () => Updater.Shared.CheckAndOffer(interactive: false));
+            Later(4.0, () => Updater.Shared.CheckAndOffer(manual: false));
         }
         else Later(0.8, () => settings.Show());
 
@@ -66,7 +66,7 @@ public sealed class AppController : IDisposable
         syncTimer.Tick += (_, _) =>
         {
             if (Sync.Shared.IsLoggedIn && st.AutoSync) Sync.Shared.SyncNow();
-            if (Sync.Shared.IsLoggedIn) Updater.Shared.CheckAndOffer(interactive: false);
+            if (Sync.Shared.IsLoggedIn) Updater.Shared.CheckAndOffer(manual: false);
         };
         syncTimer.Start();
 
@@ -86,7 +86,7 @@ public sealed class AppController : IDisposable
     public void OpenWeb() => Sync.OpenUrl(Sync.Shared.Server + "/dict/jp/");
     public void CheckUpdate()
     {
-        if (Sync.Shared.IsLoggedIn) Updater.Shared.CheckAndOffer(interactive: true);
+        if (Sync.Shared.IsLoggedIn) Updater.Shared.CheckAndOffer(manual: true);
         else settings.Show();
     }
     public void SyncNow() { if (Sync.Shared.IsLoggedIn) Sync.Shared.SyncNow(); else settings.Show(); }
@@ -431,7 +431,7 @@ public sealed class AppController : IDisposable
         var w = await Ocr.WordAt(r, p);
         if (tk != yomiToken || !StillHovering()) return;
         if (w == null) { HideTip(); return; }
-        ShowTip(w.Value.text, w.Value.reading, w.Value.rect, p, w.Value.context);
+        ShowTip(w.Value.word, w.Value.reading, w.Value.rect, p, w.Value.line);
     }
 
     private void ShowOcrHint()
@@ -456,7 +456,7 @@ public sealed class AppController : IDisposable
         hooks.MarkAltUsed();
         var near = Around(p, 14);
         var region = rect is Rectangle rr ? Rectangle.Union(near, Inflated(rr, 4, 4)) : near;
-        tip.Show(word, reading, null, rect: rect, cursor: p);
+        tip.Show(word, reading, null, near: rect, p: p);
         hoverRegion = region;
         // The gloss comes from the dictionary; while it is on its way the card keeps the reading below it.
         _ = Yomi.Gloss(word).ContinueWith(t =>

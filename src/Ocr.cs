@@ -185,7 +185,7 @@ public static class Ocr
                 // Remove stride padding (raw buffers are assumed width*4 * height).
                 var padded = new byte[bmp.Width * 4 * bmp.Height];
                 for (int row = 0; row < bmp.Height; row++)
-                    Buffer.BlockCopy(bytes, row * data.Stride, padded, row * bmp.Width * 4, bmp.Width * 4);
+                    System.Buffer.BlockCopy(bytes, row * data.Stride, padded, row * bmp.Width * 4, bmp.Width * 4);
                 bytes = padded;
             }
             // GDI+ stores PArgb pixels in memory as B, G, R, A bytes, which is Bgra8 with

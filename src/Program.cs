@@ -34,6 +34,7 @@ static class Program
         AppController? controller = null;
         app.Startup += (_, _) =>
         {
+            Ui.Context = SynchronizationContext.Current;
             try { controller = new AppController(); }
             catch (Exception ex)
             {

@@ -18,7 +18,8 @@ public sealed class Updater
 
     public sealed record Info(string Version, int Build, long Size, string Sha256, string Notes);
 
-    readonly HttpClient http;
+    /// Cookies are off: the session cookie is set by hand. The timeout allows for the download.
+    readonly HttpClient http = new(new HttpClientHandler { UseCookies = false }) { Timeout = TimeSpan.FromMinutes(10) };
     public Info? Latest { get; private set; }
     public bool Busy { get; private set; }
     public string Status { get; private set; } = "";

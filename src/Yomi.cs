@@ -117,7 +117,7 @@ public static class Yomi
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, sync.Server + path);
             req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            req.Headers.TryAddWithoutValidation("Cookie", "jhs_session=" + sync.Token);
+            req.Headers.TryAddWithoutValidation("Cookie", "braberia_session=" + sync.Token);
             using var resp = await slow.SendAsync(req);
             var data = await resp.Content.ReadAsByteArrayAsync();
             JsonDocument? doc = null;
