@@ -22,8 +22,9 @@ public sealed class Tray : IDisposable
     private readonly Dictionary<string, Icon> icons = new();
     /// <summary>
     /// Compared with Sync.Mascot in Refresh; the tray icon is reloaded only when the two differ.
+    /// Null until the first Refresh, so that one loads an icon even when there is no mascot.
     /// </summary>
-    private string shownMascot = "";
+    private string? shownMascot;
 
     private readonly ToolStripMenuItem enabledItem, copyItem, yomiItem, hoverItem,
         captureItem, accountItem, syncInfoItem, syncNowItem, ocrItem, countItem;
