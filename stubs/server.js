@@ -1,7 +1,8 @@
 // A stand-in for WordPeek's account server, for trying the program on one machine.
-// It answers the calls in shared/protocol.md and keeps accounts, sessions, saved words, scenes
-// and progress in memory while it runs. Readings come from kuromoji; glosses and
-// "translations" are the Sino-Korean readings in src/kanji.json, not the real service's AI.
+// It answers the program's own calls, made by Sync, Yomi, Updater and Capture in src/, and
+// keeps accounts, sessions, saved words, scenes and progress in memory while it runs.
+// Readings come from kuromoji; glosses and "translations" are the Sino-Korean readings in
+// src/kanji.json, not the real service's AI.
 // Start it with `npm ci && node server.js` here; PORT sets another port than 8787.
 'use strict';
 const http = require('http');
@@ -47,7 +48,8 @@ function session(req) {
   return id ? { id, token: m[1], account: accounts.get(id) } : null;
 }
 
-// multipart/form-data: each part's name, file name and bytes.
+// multipart/form-data: each part's name (quoted, or a bare token as .NET writes it), whether it
+// is a file, and its bytes.
 function multipart(req, body) {
   const m = /boundary="?([^";]+)"?/.exec(req.headers['content-type'] || '');
   if (!m) return null;
@@ -60,8 +62,8 @@ function multipart(req, body) {
     const part = body.subarray(at + sep.length + 2, next - 2);   // past CRLF, before CRLF
     const split = part.indexOf('\r\n\r\n');
     const head = part.subarray(0, split).toString('utf8');
-    const name = /name="([^"]*)"/.exec(head);
-    if (name) parts[name[1]] = { data: part.subarray(split + 4), file: /filename=/.test(head) };
+    const name = /;\s*name=(?:"([^"]*)"|([^";\s]+))/.exec(head);
+    if (name) parts[name[1] ?? name[2]] = { data: part.subarray(split + 4), file: /filename=/.test(head) };
     at = next;
   }
   return parts;
