@@ -63,16 +63,17 @@ public static class Ocr
     /// <summary>The area around the cursor at native physical resolution (all monitors covered). null on failure.</summary>
     public static Bitmap? Capture(Rectangle crop)
     {
+        Bitmap? bmp = null;
         try
         {
             // PArgb matches the format ToSoftwareBitmap locks with, so no conversion is needed
-            // there. The caller owns the returned bitmap.
-            var bmp = new Bitmap(crop.Width, crop.Height, PixelFormat.Format32bppPArgb);
+            // there. The caller owns the returned bitmap; a failed copy releases it here.
+            bmp = new Bitmap(crop.Width, crop.Height, PixelFormat.Format32bppPArgb);
             using var g = Graphics.FromImage(bmp);
             g.CopyFromScreen(crop.X, crop.Y, 0, 0, crop.Size, CopyPixelOperation.SourceCopy);
             return bmp;
         }
-        catch (Exception ex) { Log.Write("화면 캡처 실패: " + ex.Message); return null; }
+        catch (Exception ex) { bmp?.Dispose(); Log.Write("화면 캡처 실패: " + ex.Message); return null; }
     }
 
     /// <summary>
@@ -110,7 +111,8 @@ public static class Ocr
         double up = 1;
         // This is physical pixels per DIP, taken from the crop width. At 100% scale, up is 2; at
         // 150%, it is about 1.33; at 200% and above, nothing is upscaled. A crop trimmed at a
-        // monitor edge lowers dipScale.
+        // monitor edge lowers dipScale. A factor of 1.05 or less is not worth upscaling, so it
+        // falls back to 1 and the rects are not divided by it.
         double dipScale = crop.Width > 0 ? crop.Width / CropDip.Width : 1;
         if (dipScale < 2.0)
             up = Math.Min(2.0 / dipScale, (double)OcrEngine.MaxImageDimension / Math.Max(image.Width, image.Height));
@@ -122,6 +124,7 @@ public static class Ocr
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.DrawImage(image, new Rectangle(0, 0, src.Width, src.Height));
         }
+        else up = 1;
         try
         {
             OcrResult result = await engine.RecognizeAsync(ToSoftwareBitmap(src));
