@@ -219,7 +219,7 @@ public sealed class AppController : IDisposable
     {
         lastShown = null;
         HideTip();
-        if (vk == 0x1B) cards.HideIfVisible();
+        if (vk == Native.VK_ESCAPE) cards.HideIfVisible();
     }
 
     private void OnAltDown()

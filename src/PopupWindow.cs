@@ -15,16 +15,6 @@ namespace WordPeek;
 /// </summary>
 public class PopupWindow : Window
 {
-    /// <summary>
-    /// Win32 extended window styles and SetWindowPos flags, OR-ed together below.
-    /// </summary>
-    private const int WsExTransparent = 0x20;
-    private const int WsExToolWindow = 0x80;
-    private const int WsExNoActivate = 0x08000000;
-    private const uint SwpNoSize = 0x1;
-    private const uint SwpNoActivate = 0x10;
-    private const uint SwpShowWindow = 0x40;
-
     private readonly bool clickThrough;
 
     protected PopupWindow(bool clickThrough)
@@ -53,8 +43,8 @@ public class PopupWindow : Window
         base.OnSourceInitialized(e);
         // TOOLWINDOW keeps these out of alt-tab, NOACTIVATE keeps them from taking focus,
         // TRANSPARENT lets clicks pass through.
-        Native.AddExStyle(Handle, WsExToolWindow | WsExNoActivate
-            | (clickThrough ? WsExTransparent : 0));
+        Native.AddExStyle(Handle, Native.WS_EX_TOOLWINDOW | Native.WS_EX_NOACTIVATE
+            | (clickThrough ? Native.WS_EX_TRANSPARENT : 0));
     }
 
     /// <summary>
@@ -119,7 +109,7 @@ public class PopupWindow : Window
 
         // Move to the exact physical position and keep the window topmost.
         Native.SetWindowPos(Handle, Native.HWND_TOPMOST, x, y, 0, 0,
-            SwpNoSize | SwpNoActivate | SwpShowWindow);
+            Native.SWP_NOSIZE | Native.SWP_NOACTIVATE | Native.SWP_SHOWWINDOW);
     }
 
     /// <summary>The work area (minus taskbar) of the monitor nearest <paramref name="p"/>, physical px.</summary>
