@@ -54,16 +54,16 @@ namespace WordPeek
             double scale = Native.ScaleAt(p);
             // Fit returns the panel's size in the same pixel units as the anchor point and work
             // area, so the placement below can mix them directly.
-            var key = Fit(Panel(Build(list, total, text, analysis, context), 14), scale);
+            var size = Fit(Panel(Build(list, total, text, analysis, context), 14), scale);
             var wa = WorkArea(p);
-            int x = Math.Max(wa.Left + 8, Math.Min(p.X - key.Width / 2, wa.Right - key.Width - 8));
+            int x = Math.Max(wa.Left + 8, Math.Min(p.X - size.Width / 2, wa.Right - size.Width - 8));
             // Places the top edge 12 pixels below the point at scale 1. Each term is truncated on
             // its own, so at scale 1.25 the offset is 22 - 7 = 15.
             int y = p.Y + (int)(18 * scale) - (int)(6 * scale);
             // When the popup would pass the work area's bottom margin, it flips above the point,
             // 18 scaled pixels up, and is clamped back inside the work area.
-            if (y + key.Height > wa.Bottom - 8)
-                y = Math.Max(wa.Top + 8, Math.Min(p.Y - (int)(18 * scale) - key.Height, wa.Bottom - key.Height - 8));
+            if (y + size.Height > wa.Bottom - 8)
+                y = Math.Max(wa.Top + 8, Math.Min(p.Y - (int)(18 * scale) - size.Height, wa.Bottom - size.Height - 8));
             ShowAt(x, y);
         }
 
@@ -208,11 +208,11 @@ namespace WordPeek
             var readingParts = k.K.Split('/', StringSplitOptions.RemoveEmptyEntries);
             if (readingParts.Length > 0 && !(readingParts.Length == 1 && readingParts[0] == k.J))
             {
-                var kanaRead = Theme.Text(string.Join(" ", readingParts), 40, Theme.Green, Theme.Kr, FontWeights.SemiBold);
-                kanaRead.Margin = new Thickness(10, 0, 0, 0);
-                kanaRead.VerticalAlignment = VerticalAlignment.Bottom;
-                kanaRead.Padding = new Thickness(0, 0, 0, 6);
-                headerPanel.Children.Add(kanaRead);
+                var koreanReading = Theme.Text(string.Join(" ", readingParts), 40, Theme.Green, Theme.Kr, FontWeights.SemiBold);
+                koreanReading.Margin = new Thickness(10, 0, 0, 0);
+                koreanReading.VerticalAlignment = VerticalAlignment.Bottom;
+                koreanReading.Padding = new Thickness(0, 0, 0, 6);
+                headerPanel.Children.Add(koreanReading);
             }
             body.Children.Add(headerPanel);
 

@@ -100,17 +100,17 @@ namespace WordPeek
             // Some controls answer RangeFromPoint with a range far from the point;
             // reject it when the character's box does not hold the cursor.
             r.ExpandToEnclosingUnit(TextUnit.Character);
-            var rects = Union(r.GetBoundingRectangles());
+            var charBox = Union(r.GetBoundingRectangles());
             // When the character has no measurable box, the range is accepted without the check.
-            if (rects.HasValue)
+            if (charBox.HasValue)
             {
-                var rr = rects.Value;
+                var rr = charBox.Value;
                 // Adds a tolerance of 6 pixels sideways and 4 up and down around the character's
                 // box.
                 rr.Inflate(6, 4);
                 if (!rr.Contains(new System.Drawing.Point(p.X, p.Y)))
                 {
-                    Log.Debug($"RangeFromPoint 틀림({kind}): 글자 {rects} 마우스 {p.X},{p.Y}");
+                    Log.Debug($"RangeFromPoint 틀림({kind}): 글자 {charBox} 마우스 {p.X},{p.Y}");
                     return null;
                 }
             }
