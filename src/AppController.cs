@@ -252,7 +252,7 @@ public sealed class AppController : IDisposable
     private async Task Present(string text, Native.POINT p, bool force)
     {
         // Lookup returns at most 12 kanji cards plus the total count.
-        var (found, total) = Dict.Shared.Lookup(text, 12);
+        var (found, total) = Dict.Shared.Lookup(text, CardWindow.MaxCards);
         if (found.Count == 0)
         {
             cards.HideIfVisible();
@@ -279,7 +279,7 @@ public sealed class AppController : IDisposable
 
     private async void ShowHoverCards((string text, string reading, Rectangle? rect) w, Native.POINT p)
     {
-        var (found, total) = Dict.Shared.Lookup(w.text, 12);
+        var (found, total) = Dict.Shared.Lookup(w.text, CardWindow.MaxCards);
         if (found.Count == 0) return;
         // HideTip clears hoverContext, so it is saved here and restored after the card is shown.
         var ctx = hoverContext;
